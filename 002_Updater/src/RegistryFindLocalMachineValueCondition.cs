@@ -1,0 +1,123 @@
+using System;
+using Microsoft.Win32;
+using App.Holders;
+
+namespace Updater
+{
+    /// <summary>
+    /// Scans the value names of an HKEY_LOCAL_MACHINE subkey for one matching ValuesToSearch whose
+    /// string data matches RequiredValue.
+    /// </summary>
+    public class RegistryFindLocalMachineValueCondition : ICondition
+    {
+        private string nameField;
+
+        private string subKeyToSearchField;
+
+        private string valuesToSearchField;
+
+        private string requiredValueField;
+
+        public RegistryFindLocalMachineValueCondition()
+        {
+        }
+
+        /// <summary>
+        /// An optional friendly name that may be used in messages.
+        /// </summary>
+        public override string Name
+        {
+            get
+            {
+                return this.nameField;
+            }
+            set
+            {
+                this.nameField = value;
+            }
+        }
+        internal override bool IsSatisfied
+        {
+            get
+            {
+                // The second argument is OpenSubKey's writable flag, taken from embedded offset
+                // 100.
+                RegistryKey key = Registry.LocalMachine.OpenSubKey(this.SubKeyToSearch, EmbeddedDataReader.ReadInt32(100) != 0);
+                if (key == null)
+                {
+                    // A missing subkey returns the embedded flag at offset 104 rather than a fixed
+                    // result.
+                    return EmbeddedDataReader.ReadInt32(104) != 0;
+                }
+
+                // These are value names, not subkey names.
+                string[] subKeyNames = key.GetValueNames();
+                
+                for (int i = 0; i < subKeyNames.Length; i++)
+                {
+                    string str = subKeyNames[i];
+                    
+                    if (Product.IsSame(str, this.ValuesToSearch))
+                    {
+                        // Only RegistryValueKind.String data is compared. ExpandString,
+                        // MultiString and other kinds are skipped even when the name matches.
+                        if (key.GetValueKind(str) == RegistryValueKind.String)
+                        {
+                            // RequiredValue passes through Product.Rebrand before the comparison,
+                            // and the stored text is not.
+                            if (Product.IsSame((key.GetValue(str) as string), Product.Rebrand(this.RequiredValue)))
+                            {
+                                // The first matching value ends the scan.
+                                return EmbeddedDataReader.ReadInt32(116) != 0;
+                            }
+                        }
+                    }
+                }
+                // Reached when no value matched, or when the subkey has no values.
+                return EmbeddedDataReader.ReadInt32(124) != 0;
+            }
+        }
+
+        /// <summary>
+        /// The subkey to search 
+        /// </summary>
+        public string SubKeyToSearch
+        {
+            get
+            {
+                return this.subKeyToSearchField;
+            }
+            set
+            {
+                this.subKeyToSearchField = value;
+            }
+        }
+
+        /// <summary>
+        /// The values within the subkey to search for 
+        /// </summary>
+        public string ValuesToSearch
+        {
+            get
+            {
+                return this.valuesToSearchField;
+            }
+            set
+            {
+                this.valuesToSearchField = value;
+            }
+        }
+
+        public string RequiredValue
+        {
+            get
+            {
+                return this.requiredValueField;
+            }
+            set
+            {
+                this.requiredValueField = value;
+            }
+        }
+    }
+}
