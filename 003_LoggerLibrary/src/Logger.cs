@@ -221,7 +221,7 @@ namespace LoggerLibrary
         {
             // Without an assigned account, or with upload disallowed, this only saves the log to
             // disk.
-            if (AccountInformation.IsAssigned)
+            if (_accountID != Guid.Empty)
             {
                 if (AllowUpload)
                 {
@@ -319,7 +319,7 @@ namespace LoggerLibrary
                         // Compares the file size with 556 bytes per entry in the list. A ratio of
                         // 1.0 or more triggers a trim of the oldest entries, which sit at the
                         // front.
-                        double logFileAverageEntry = (double)logFI.Length / (double)(LogList.Count * 556);
+                        double logFileAverageEntry = (double)logFI.Length / (double)(_logList.Count * 556);
                         if (logFileAverageEntry >= 1.0)
                         {
                             // Removing this many and then half of the remainder leaves about N *
@@ -335,7 +335,7 @@ namespace LoggerLibrary
                             entry.time = DateTime.Now;
                             entry.type = LogType.Information;
                             entry.entry = Constants.LogTrimTo;
-                            entry.details = string.Format("Trimmed_By_N_Entries={0}, Entries_Left_After_Trim={1}", currentMax, LogList.Count);
+                            entry.details = string.Format("Trimmed_By_N_Entries={0}, Entries_Left_After_Trim={1}", currentMax, _logList.Count);
                             _logList.Add(entry);
                         }
                     }
