@@ -47,7 +47,7 @@ namespace UpdaterLibrary
 
             Process process = new Process();
             process.StartInfo = new ProcessStartInfo(installCommand, arguments.Replace("{workingDirectory}", workingDir));
-            process.StartInfo.WorkingDirectory = workingDir + "\\";
+            process.StartInfo.WorkingDirectory = workingDir + System.IO.Path.DirectorySeparatorChar;
             process.StartInfo.RedirectStandardOutput = true;
             process.StartInfo.RedirectStandardError = true;
 
@@ -68,7 +68,7 @@ namespace UpdaterLibrary
             process.StartInfo.UseShellExecute = isDebug;
             process.StartInfo.WindowStyle = ProcessWindowStyle.Normal;
 
-            _logger.LogMessage($"Starting process: {process.StartInfo.FileName}, requires elevation: {requiresElevation}, arguments: {process.StartInfo.Arguments}");
+            _logger.LogInformation($"Starting process: {process.StartInfo.FileName}, requires elevation: {requiresElevation}, arguments: {process.StartInfo.Arguments}");
 
             if (!isDebug)
             {
@@ -91,21 +91,21 @@ namespace UpdaterLibrary
             }
             catch (Exception ex)
             {
-                _logger.LogMessage($"Failed to start reading output of the update process: {ex.Message}");
+                _logger.LogInformation($"Failed to start reading output of the update process: {ex.Message}");
             }
 
-            _logger.LogMessage($"Started update process, PID: {process.Id}");
+            _logger.LogInformation($"Started update process, PID: {process.Id}");
 
             while (!process.WaitForExit((int)TimeSpan.FromMinutes(10).TotalMilliseconds))
             {
-                _logger.LogMessage($"Timed-out while waiting for process to finish, PID: {process.Id}");
+                _logger.LogInformation($"Timed-out while waiting for process to finish, PID: {process.Id}");
                 bool killProcess = false;
 
                 if (DateTime.Now > process.StartTime + TimeSpan.FromHours(1))
                 {
                     killProcess = true;
                     error = error + "Process ran too long and will be killed.";
-                    _logger.LogMessage(error);
+                    _logger.LogInformation(error);
                 }
                 else if (!requiresElevation)
                 {
@@ -120,7 +120,7 @@ namespace UpdaterLibrary
 
                             if (candidate.MainWindowHandle != IntPtr.Zero)
                             {
-                                _logger.LogMessage($"Debug/process window found, PID: {candidate.Id}, trying to make it visible");
+                                _logger.LogInformation($"Debug/process window found, PID: {candidate.Id}, trying to make it visible");
                                 bool bool1 = ShowWindowAsync(candidate.MainWindowHandle, 1);
                                 bool bool2 = ShowWindowAsync(candidate.MainWindowHandle, 2);
                             }
@@ -140,13 +140,13 @@ namespace UpdaterLibrary
                         {
                             if (IsDescendantOf(process, candidate, 0))
                             {
-                                _logger.LogMessage($"Killing descendant process, PID: {candidate.Id}");
+                                _logger.LogInformation($"Killing descendant process, PID: {candidate.Id}");
                                 candidate.Kill();
                             }
                         }
                         catch (Exception ex)
                         {
-                            _logger.LogMessage($"Failed to kill process, PID: {candidate.Id}, {ex.Message}");
+                            _logger.LogInformation($"Failed to kill process, PID: {candidate.Id}, {ex.Message}");
                         }
                     }
 
@@ -154,14 +154,14 @@ namespace UpdaterLibrary
                     {
                         if (!process.HasExited)
                         {
-                            _logger.LogMessage($"Process did not finish in time, killing it, PID: {process.Id}");
+                            _logger.LogInformation($"Process did not finish in time, killing it, PID: {process.Id}");
                             process.Kill();
                             process.WaitForExit(5000);
                         }
                     }
                     catch (Exception ex)
                     {
-                        _logger.LogMessage($"Failed to kill process, PID: {process.Id}, {ex.Message}");
+                        _logger.LogInformation($"Failed to kill process, PID: {process.Id}, {ex.Message}");
                     }
 
                     break;
@@ -170,6 +170,10 @@ namespace UpdaterLibrary
 
             if (!isDebug)
             {
+                // WaitForExit(timeout) returns before the redirected streams are read to the end;
+                // the plain call waits for them.
+                if (process.HasExited)
+                    process.WaitForExit();
                 output = output + processOutputs[process].OutputText;
                 error = error + processOutputs[process].ErrorText;
             }
@@ -187,7 +191,7 @@ namespace UpdaterLibrary
             {
                 exitCode = -999; // Indicate that the process did not exit as expected
             }
-            _logger.LogMessage($"Process finished with exit code: {exitCode}, error: {error}, output: {output}");
+            _logger.LogInformation($"Process finished with exit code: {exitCode}, error: {error}, output: {output}");
         }
         
         private static void Handler_OutputDataReceived(object sender, DataReceivedEventArgs e)
@@ -202,7 +206,7 @@ namespace UpdaterLibrary
             }
             catch (Exception ex)
             {
-                _logger.LogMessage($"Failed to get output for process: {ex.Message}");
+                _logger.LogInformation($"Failed to get output for process: {ex.Message}");
             }
         }
 
@@ -218,7 +222,7 @@ namespace UpdaterLibrary
             }
             catch (Exception ex)
             {
-                _logger.LogMessage($"Failed to get error for process: {ex.Message}");
+                _logger.LogInformation($"Failed to get error for process: {ex.Message}");
             }
         }
 
@@ -252,7 +256,7 @@ namespace UpdaterLibrary
                     }
 
                     parentProcess = Process.GetProcessById(parentId);
-                    _logger.LogMessage($"IsDescendantOf: found parent process ID: {parentId}");
+                    _logger.LogInformation($"IsDescendantOf: found parent process ID: {parentId}");
 
                     if (parentProcess.Id == 0)
                     {
