@@ -103,7 +103,7 @@ namespace CommonServices
 			int chunkSizeSusgestion = (int)Math.Min(Settings.MaxNetworkTransactionSizeInKB, (bwPerConn/cSlidingWindowSizeSec));
 			int chunkSizeBytes = chunkSizeSusgestion * 1024;
 
-			if (BandwidthLimit_KBps == double.MaxValue) {
+			if (BandwidthLimit_KBps == 99999999.0) { // "No limit", as the constructor and setter store it.
 				return Math.Min (Settings.MaxChunkSize, chunkSizeBytes);
 			}
 		
@@ -134,7 +134,7 @@ namespace CommonServices
 		void RemoveStaleTransfers ()
 		{
 			long now = DateTime.Now.Ticks;
-			long staleTime = now - cSlidingWindowSizeSec;
+			long staleTime = now - TimeSpan.FromSeconds(cSlidingWindowSizeSec).Ticks;
 
 			int removedCount = 0;
 			List<TransferRecord> newXferList = new List<TransferRecord>();
