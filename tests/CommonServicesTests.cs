@@ -109,6 +109,11 @@ namespace Tests
 
     public class UNCAccessTests
     {
+        public UNCAccessTests()
+        {
+            WindowsApiStandIn.Load();
+        }
+
         static string NewFolder(string mode)
         {
             string dir = Path.Combine(Path.GetTempPath(), Path.GetRandomFileName());

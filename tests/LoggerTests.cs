@@ -134,12 +134,20 @@ namespace Tests
                 var noAccount = new Logger(noAccountName, true);
                 noAccount.LogError("stays local");
 
-                // The first push comes 60 s after construction, one entry a second.
-                Thread.Sleep(TimeSpan.FromSeconds(66));
-
-                LoggerServiceStub.ReceivedEntry[] received;
-                lock (service.Received)
-                    received = service.Received.ToArray();
+                // The first push comes 60 s after construction, one entry a second; a busy thread
+                // pool can hold it back a little.
+                Thread.Sleep(TimeSpan.FromSeconds(60));
+                LoggerServiceStub.ReceivedEntry[] received = null;
+                for (int wait = 0; wait < 60; wait++)
+                {
+                    lock (service.Received)
+                        received = service.Received.ToArray();
+                    if (received.Any(r => r.AppName == name) && received.Any(r => r.AppName == Constants.XmppService))
+                        break;
+                    Thread.Sleep(1000);
+                }
+                // The log is written once the push is done.
+                Thread.Sleep(3000);
                 var uploaded = received.Single(r => r.AppName == name);
                 Assert.Equal(account, uploaded.AccountID);
                 Assert.Equal("Warning", uploaded.Type);

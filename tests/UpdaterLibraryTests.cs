@@ -21,7 +21,7 @@ namespace Tests
             string error, output;
             int exitCode;
 
-            Updater.RunInstaller("/bin/sh", "-c \"pwd; echo arg={workingDirectory}; echo failed >&2; exit 3\"", dir, false,
+            UpdaterLibrary.Updater.RunInstaller("/bin/sh", "-c \"pwd; echo arg={workingDirectory}; echo failed >&2; exit 3\"", dir, false,
                 out error, out output, out exitCode, new Logger("UpdaterLibraryTests"));
 
             Assert.Equal(dir + "\narg=" + dir + "\n", output);
@@ -35,7 +35,7 @@ namespace Tests
             string error, output;
             int exitCode;
 
-            Updater.RunInstaller("/bin/sh", "-c \"echo hidden; exit 4\"", NewFolder(), true,
+            UpdaterLibrary.Updater.RunInstaller("/bin/sh", "-c \"echo hidden; exit 4\"", NewFolder(), true,
                 out error, out output, out exitCode, new Logger("UpdaterLibraryTests"));
 
             Assert.Equal(4, exitCode);

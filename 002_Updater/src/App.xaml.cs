@@ -16,6 +16,7 @@ namespace Updater
 
         // Properties
         public static bool IsExiting { get; set; }
+        public static bool ShowUpdaterOnClose { get; set; }
         /// <summary>
         /// Exposes the static flag to SingleInstance through the interface.
         /// </summary>
@@ -52,7 +53,7 @@ namespace Updater
                 // process can claim it.
                 _singleInstance.Cleanup();
 
-                UpdaterCore.Instance.Trace("Restarting Application...");
+                UpdaterCore.Instance.LogDebug("Restarting Application...");
 
                 var proc = Process.Start(Assembly.GetExecutingAssembly().Location, String.Join(" ", args));
 
@@ -69,7 +70,7 @@ namespace Updater
                 {
                     // Tracing has its own try so that a failure in it cannot stop the message box.
                     UpdaterCore.Instance.ShowTraceOutput = true;
-                    UpdaterCore.Instance.Trace(message + ": " + ex);
+                    UpdaterCore.Instance.LogDebug(message + ": " + ex);
                 }
                 catch { }
                 CustomMessageBox.ShowExclamation(message + Environment.NewLine +
@@ -87,7 +88,7 @@ namespace Updater
                 UIThread.Cleanup(false);
                 _singleInstance.Cleanup();
 
-                UpdaterCore.Instance.Trace("Shutting down Application...");
+                UpdaterCore.Instance.LogDebug("Shutting down Application...");
 
                 Environment.Exit(exitCode);
             }
@@ -97,7 +98,7 @@ namespace Updater
                 try
                 {
                     UpdaterCore.Instance.ShowTraceOutput = true;
-                    UpdaterCore.Instance.Trace(message + ": " + ex);
+                    UpdaterCore.Instance.LogDebug(message + ": " + ex);
                 }
                 catch { }
                 CustomMessageBox.ShowExclamation(message + Environment.NewLine +
@@ -212,7 +213,7 @@ namespace Updater
             }
             catch
             {
-                UpdaterCore.Instance.Trace("Cleanup Icon Failed!");
+                UpdaterCore.Instance.LogDebug("Cleanup Icon Failed!");
             }
         }
 

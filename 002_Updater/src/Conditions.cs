@@ -39,6 +39,8 @@ namespace Updater
                 return;
             }
 
+            // The serializer's own element comes first; WriteXml's wrapper is inside it.
+            reader.ReadStartElement();
             reader.ReadStartElement("Conditions");
             while (reader.IsStartElement("Condition"))
             {
@@ -49,16 +51,18 @@ namespace Updater
                 // Entries whose Type does not resolve to a concrete ICondition are not added.
                 if (condType == null || condType.IsAbstract || !typeof(ICondition).IsAssignableFrom(condType))
                 {
-                    reader.Read();
+                    reader.Skip();
                     continue;
                 }
                 // A serializer for the concrete type is needed because ICondition is abstract.
                 XmlSerializer xmlser = new XmlSerializer(condType);
                 // Add it to our AllConditions list
+                reader.ReadStartElement("Condition");
                 AllConditions.Add((ICondition) xmlser.Deserialize (reader));
-                  reader.Read();
+                  reader.ReadEndElement();
                 }
              reader.Read();   // skip Conditions tag
+             reader.ReadEndElement();
         }
 
         public void WriteXml(XmlWriter writer)
@@ -80,7 +84,8 @@ namespace Updater
                 
             }
 
-            writer.WriteEndElement();
+            // A full end tag even with no conditions, so ReadXml finds the wrapper's end.
+            writer.WriteFullEndElement();
         }
     }
 }

@@ -9,8 +9,6 @@ using System.Collections.Generic;
 using System.Runtime.InteropServices;
 using System.IO;
 using App;
-using ServiceClientProxies;
-using AccountInfoLibrary;
 
 namespace Updater
     {
@@ -59,9 +57,10 @@ namespace Updater
 
             // NotifyIcon must be set up after the main window has been initialized.
             _notifyIcon = new NotifyIcon ();
+            UpdaterCore.NotifyIcon = _notifyIcon; // Handed on so App.CleanupIcon can remove it.
             // NotifyIcon.Text throws on text of 64 or more characters, so name, minor version and
             // updater version together must stay under that.
-            _notifyIcon.Text = string.Format ("{0} {1}\r\n{2}", App.Metadata.Application.NAME, App.Metadata.Application.MINOR_VERSION, UpdaterCore.CurrentVersion);
+            _notifyIcon.Text = string.Format ("{0} {1}\r\n{2}", Metadata.Application.NAME, Metadata.Application.MINOR_VERSION, UpdaterCore.CurrentVersion);
             _notifyIcon.Click += _notifyIcon_Click;
             _notifyIcon.DoubleClick += _notifyIcon_DoubleClick;
             _notifyIcon.Visible = (Properties.Settings.Default.ShowAppWithTrayIcon);

@@ -1,5 +1,6 @@
 using System.Management;
 using System.Runtime.InteropServices;
+using Product = ProductInfo.Product;
 
 namespace Updater
 {
@@ -22,6 +23,26 @@ namespace Updater
         #endregion constructors
 
         public override string Name { get; set; }
+
+        /// <summary>
+        /// The OS version is at least MinimumRequiredVersion, equals StrictRequiredversion and has
+        /// the service pack StrictRequiredServicePack; each only when set.
+        /// </summary>
+        internal override bool IsSatisfied
+        {
+            get
+            {
+                System.Version os = System.Environment.OSVersion.Version;
+                var current = new Product.VersionNumber(os.Major, os.Minor, os.Build);
+                if (MinimumRequiredVersion != null && Product.CompareVersions(current, MinimumRequiredVersion) < 0)
+                    return false;
+                if (StrictRequiredversion != null && Product.CompareVersions(current, StrictRequiredversion) != 0)
+                    return false;
+                if (!string.IsNullOrEmpty(StrictRequiredServicePack) && !Product.IsSame(GetServicePack(), StrictRequiredServicePack))
+                    return false;
+                return true;
+            }
+        }
 
 
         public struct OSVERSIONINFO

@@ -50,6 +50,8 @@ namespace Updater
                 return;
             }
 
+            // The serializer's own element comes first; WriteXml's wrapper is inside it.
+            reader.ReadStartElement();
             reader.ReadStartElement("OrConditions");
             while (reader.IsStartElement("Condition"))
             {
@@ -60,16 +62,18 @@ namespace Updater
                 // Entries whose Type does not resolve to a concrete ICondition are not added.
                 if (condType == null || condType.IsAbstract || !typeof(ICondition).IsAssignableFrom(condType))
                 {
-                    reader.Read();
+                    reader.Skip();
                     continue;
                 }
                 XmlSerializer xmlser = new XmlSerializer(condType);
                     // Add it to our OrConditions list
+                    reader.ReadStartElement("Condition");
                     OrConditions.Add((ICondition) xmlser.Deserialize(reader));
                 
-                reader.Read();
+                reader.ReadEndElement();
             }
             reader.Read();   // skip OrConditions
+            reader.ReadEndElement();
         }
 
         void IXmlSerializable.WriteXml(XmlWriter writer)
@@ -90,7 +94,8 @@ namespace Updater
                 
             }
 
-            writer.WriteEndElement();
+            // A full end tag even with no conditions, so ReadXml finds the wrapper's end.
+            writer.WriteFullEndElement();
         }
     }
 }

@@ -2,7 +2,6 @@ using System;
 using System.Diagnostics;
 using System.Management;
 using System.Xml.Serialization;
-using AppSettingsLibrary;
 using Product = ProductInfo.Product;
 
 namespace Updater

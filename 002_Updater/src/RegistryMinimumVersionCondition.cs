@@ -1,6 +1,7 @@
 using System;
 using Microsoft.Win32;
 using App.Holders;
+using Product = ProductInfo.Product;
 
 namespace Updater
 {

@@ -1,5 +1,6 @@
 using Microsoft.Win32;
 using App.Holders;
+using Product = ProductInfo.Product;
 
 namespace Updater
 {

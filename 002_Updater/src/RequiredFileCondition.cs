@@ -1,3 +1,5 @@
+using System.Diagnostics;
+using System.IO;
 using System.Xml.Serialization;
 using Product = ProductInfo.Product;
 
@@ -33,6 +35,30 @@ namespace Updater
         /// specified).
         /// </summary>
         public Product.VersionNumber RequiredVersion { get; set; }
+        #endregion
+
+        #region IsSatisfied
+
+        /// <summary>
+        /// TRUE if RequiredFilePath exists and its file version is at least RequiredVersion.
+        /// </summary>
+        internal override bool IsSatisfied
+        {
+            get
+            {
+                if (!File.Exists(RequiredFilePath))
+                {
+                    return false;
+                }
+                if (RequiredVersion == null)
+                {
+                    return true;
+                }
+                FileVersionInfo info = FileVersionInfo.GetVersionInfo(RequiredFilePath);
+                var fileVersion = new Product.VersionNumber(info.FileMajorPart, info.FileMinorPart, info.FileBuildPart);
+                return Product.CompareVersions(fileVersion, RequiredVersion) >= 0;
+            }
+        }
         #endregion
     }
 }

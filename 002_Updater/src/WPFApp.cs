@@ -26,7 +26,7 @@ namespace Updater
 
             #endregion
 
-            UpdaterCore.Instance.Trace("Startup App...");
+            UpdaterCore.Instance.LogDebug("Startup App...");
 
             #region Variables
 
@@ -116,7 +116,7 @@ namespace Updater
             }
             else
             {
-                UpdaterCore.Instance.Trace("Another Instance is already Running !");
+                UpdaterCore.Instance.LogDebug("Another Instance is already Running !");
 
                 //Schedule Mode
                 System.Windows.Application.Current.ShutdownMode = System.Windows.ShutdownMode.OnExplicitShutdown;
