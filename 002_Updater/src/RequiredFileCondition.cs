@@ -14,7 +14,7 @@ namespace Updater
         #region Name
 
         /// <summary>
-        /// Name is the only ICondition member this class overrides; the file path and version are
+        /// Name overrides ICondition.Name; the file path and version are
         /// plain settable properties with no check on assignment.
         /// </summary>
         public override string Name { get; set; }
