@@ -5,7 +5,6 @@ using System.Linq;
 using System.Windows.Forms;
 using App;
 using LoggerLibrary;
-using Microsoft.Win32;
 
 namespace Updater
 {
