@@ -48,8 +48,9 @@ namespace UpdaterLibrary
             Process process = new Process();
             process.StartInfo = new ProcessStartInfo(installCommand, arguments.Replace("{workingDirectory}", workingDir));
             process.StartInfo.WorkingDirectory = workingDir + System.IO.Path.DirectorySeparatorChar;
-            process.StartInfo.RedirectStandardOutput = true;
-            process.StartInfo.RedirectStandardError = true;
+            // A debug build starts through the shell, which can't redirect.
+            process.StartInfo.RedirectStandardOutput = !isDebug;
+            process.StartInfo.RedirectStandardError = !isDebug;
 
             if (requiresElevation)
             {
@@ -176,6 +177,7 @@ namespace UpdaterLibrary
                     process.WaitForExit();
                 output = output + processOutputs[process].OutputText;
                 error = error + processOutputs[process].ErrorText;
+                processOutputs.Remove(process);
             }
             else
             {
@@ -191,6 +193,7 @@ namespace UpdaterLibrary
             {
                 exitCode = -999; // Indicate that the process did not exit as expected
             }
+            process.Dispose();
             _logger.LogInformation($"Process finished with exit code: {exitCode}, error: {error}, output: {output}");
         }
         
