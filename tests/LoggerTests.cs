@@ -90,7 +90,11 @@ namespace Tests
                 logger.LogInformation("entry " + i, new string('x', 2000));
             logger.FlushToDisk();
             logger.FlushToDisk();
+            // About 17 KB stays under the 100 KB default.
+            Assert.Equal(8, ReadLog(name).Count);
 
+            logger.LogSizeKB_Max = 10;
+            logger.FlushToDisk();
             var log = ReadLog(name);
             Assert.InRange(log.Count, 2, 7);
             Assert.Equal("entry 7", log[log.Count - 2].entry);

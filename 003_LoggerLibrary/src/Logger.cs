@@ -233,7 +233,8 @@ namespace LoggerLibrary
                             // When AppName equals Constants.XmppService, entries whose Category
                             // contains "UE Error" are dropped before upload, and the file is
                             // rewritten without them.
-                            _logList.RemoveAll(t => t.kvpParams.ContainsKey("Category") && t.kvpParams["Category"].Contains("UE Error"));
+                            lock (this)
+                                _logList.RemoveAll(t => t.kvpParams.ContainsKey("Category") && t.kvpParams["Category"].Contains("UE Error"));
                             FlushToDisk();
                         }
 
@@ -309,24 +310,22 @@ namespace LoggerLibrary
         {
             lock (this)
             {
-                //Each log list entry is about 556bytes.
                 //Check the size of us...
                 try
                 {
                     FileInfo logFI = new FileInfo(System.IO.Path.Combine(_appDir, AppPath));
                     if (logFI.Exists)
                     {
-                        // Compares the file size with 556 bytes per entry in the list. A ratio of
-                        // 1.0 or more triggers a trim of the oldest entries, which sit at the
-                        // front.
-                        double logFileAverageEntry = (double)logFI.Length / (double)(_logList.Count * 556);
+                        // Compares the file size with LogSizeKB_Max. A ratio of 1.0 or more
+                        // triggers a trim of the oldest entries, which sit at the front.
+                        double logFileAverageEntry = (double)logFI.Length / (LogSizeKB_Max * 1024.0);
                         if (logFileAverageEntry >= 1.0)
                         {
                             // Removing this many and then half of the remainder leaves about N *
-                            // 0.25 / ratio of N entries. Example: a 1,112,000-byte file with 1000
-                            // entries gives ratio 2.0, currentMax 750 and trimDiff 250, so the 875
-                            // oldest entries go and 125 stay. Even at ratio 1.0, three quarters
-                            // are dropped.
+                            // 0.25 / ratio of N entries. Example: a 204,800-byte file, twice the
+                            // 100 KB default, with 1000 entries gives ratio 2.0, currentMax 750 and
+                            // trimDiff 250, so the 875 oldest entries go and 125 stay. Even at
+                            // ratio 1.0, three quarters are dropped.
                             int currentMax = (int)((1.0 - 0.5 / logFileAverageEntry) * _logList.Count);
                             int trimDiff = (_logList.Count - currentMax);
                             currentMax += trimDiff / 2;
@@ -352,9 +351,8 @@ namespace LoggerLibrary
                             System.Threading.Thread.Sleep(250);
 
                         Directory.CreateDirectory(_appDir);
-                        TextWriter sw = new StreamWriter(System.IO.Path.Combine(_appDir, AppPath));
-                        XMLSerializer.Serialize(sw, _logList);
-                        sw.Close();
+                        using (TextWriter sw = new StreamWriter(System.IO.Path.Combine(_appDir, AppPath)))
+                            XMLSerializer.Serialize(sw, _logList);
                         return;
                     }
                     catch (Exception e)
