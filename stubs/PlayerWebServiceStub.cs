@@ -1,8 +1,7 @@
 // Stand-in for the player web service, which can't be had here. An HttpListener that answers
 // userPrograms.php, createPlaylist.php and getTemplate.php behind HTTP Basic auth from the data in
-// player-service-data.json, wrapping a success as successful(JSON) and a failure as failed(reason).
-// PlayerWebSvc keeps its fixed BaseURL: the tests' App.config sends WebClient through this
-// listener as the default proxy, and the listener answers for any host.
+// player-service-data.json, each reply wrapped as callback(JSON) with a "successful" flag, and a
+// failure's reason as "error". The tests' App.config points PlayerWebSvc's base URL at it.
 using System;
 using System.Collections;
 using System.Collections.Generic;
@@ -70,9 +69,9 @@ namespace Stubs
             if (page == "userPrograms.php")
             {
                 var owned = ((ArrayList)user["programs"]).Cast<int>();
-                reply = Success(new Dictionary<string, object>
+                reply = Wrap(new Dictionary<string, object>
                 {
-                    { "Successful", true },
+                    { "successful", true },
                     { "PlayerPrograms", Records("programs").Where(p => owned.Contains((int)p["id"])).Select(p => new { id = p["id"], name = p["name"] }) },
                     { "OfflineExpiryDate", DateTime.Parse((string)user["OfflineExpiryDate"]).ToUniversalTime() },
                     { "ProgramVersion", user["ProgramVersion"] },
@@ -81,25 +80,25 @@ namespace Stubs
             else if (page == "createPlaylist.php")
             {
                 var program = Program(user, query["prog_id"]);
-                reply = program == null ? "failed(unknown program)" : Success(new Dictionary<string, object>
+                reply = program == null ? Failure("unknown program") : Wrap(new Dictionary<string, object>
                 {
-                    { "Successful", true },
+                    { "successful", true },
                     { "PlaylistItems", Playlist(program, query["order_by"], query["order"], int.Parse(query["duration"])) },
                 });
             }
             else if (page == "getTemplate.php")
             {
                 var program = Program(user, query["program_id"]);
-                reply = program == null ? "failed(unknown program)" : Success(new Dictionary<string, object>
+                reply = program == null ? Failure("unknown program") : Wrap(new Dictionary<string, object>
                 {
-                    { "Successful", true },
+                    { "successful", true },
                     { "PlaylistItems", program["template"] },
                     { "ValidationErrors", new object[0] },
                 });
             }
             else
             {
-                reply = "failed(unknown call)";
+                reply = Failure("unknown call");
             }
 
             byte[] body = Encoding.UTF8.GetBytes(reply);
@@ -108,9 +107,14 @@ namespace Stubs
             context.Response.Close();
         }
 
-        private string Success(object value)
+        private string Wrap(object value)
         {
-            return "successful(" + _json.Serialize(value) + ")";
+            return "callback(" + _json.Serialize(value) + ")";
+        }
+
+        private string Failure(string reason)
+        {
+            return Wrap(new Dictionary<string, object> { { "successful", false }, { "error", reason } });
         }
 
         private IEnumerable<Dictionary<string, object>> Records(string name)

@@ -13,6 +13,8 @@
 #include <sys/utsname.h>
 
 #define ERROR_LOGON_FAILURE 1326
+#define ERROR_INSUFFICIENT_BUFFER 122
+#define FORMAT_MESSAGE_ALLOCATE_BUFFER 0x100
 
 /* The token is the local account's uid, which Mono's WindowsIdentity takes. */
 int LogonUser(const char *user, const char *domain, const char *password, int logonType, int provider, intptr_t *token)
@@ -32,7 +34,9 @@ int CloseHandle(intptr_t handle)
     return 1;
 }
 
-/* Knows only the codes this stand-in sets; 0 for any other, as Windows has no text for it. */
+/* Knows only the codes this stand-in sets; 0 for any other, as Windows has no text for it. With
+ * FORMAT_MESSAGE_ALLOCATE_BUFFER the text goes to a new buffer stored in *buffer; without it, into
+ * buffer itself, which holds size characters and must take the text and its end. */
 int FormatMessage(int flags, void **source, int messageId, int languageId, char **buffer, int size, void **arguments)
 {
     const char *text;
@@ -40,8 +44,17 @@ int FormatMessage(int flags, void **source, int messageId, int languageId, char 
         text = "The user name or password is incorrect.";
     else
         return 0;
-    *buffer = strdup(text);
-    return (int)strlen(text);
+    size_t length = strlen(text);
+    if (flags & FORMAT_MESSAGE_ALLOCATE_BUFFER)
+        *buffer = strdup(text);
+    else if (length + 1 > (size_t)size)
+    {
+        errno = ERROR_INSUFFICIENT_BUFFER;
+        return 0;
+    }
+    else
+        memcpy(buffer, text, length + 1);
+    return (int)length;
 }
 
 typedef struct

@@ -85,7 +85,7 @@ namespace Tests
             var all = PlayerWebSvc.GeneratePlaylistFromServer(101, "player1", "secret", out json);
             Assert.True(all.Successful);
             Assert.Equal(new[] { "Coffee", "Station ID", "Sunrise", "Commute" }, all.PlaylistItems.Select(i => i.PlayableObject.name));
-            Assert.StartsWith("successful(", json);
+            Assert.StartsWith("callback(", json);
 
             var fourMinutes = PlayerWebSvc.GeneratePlaylistFromServer(101, "player1", "secret", out json, 4);
             Assert.Equal(new[] { "Coffee", "Station ID", "Sunrise" }, fourMinutes.PlaylistItems.Select(i => i.PlayableObject.name));

@@ -148,7 +148,7 @@ namespace CommonServices
 			    // remove in two steps because .net List guards against issues from iterator behavior
 			    foreach (TransferRecord nxs in newXferList) {
 				    bool result = xfers.Remove (nxs);
-				    removedCount += 30;
+				    removedCount++;
 			    }
             }
 			if (removedCount > 1000) {

@@ -1,4 +1,5 @@
 using System;
+using System.Configuration;
 using System.Linq;
 using CommonServices.Models;
 using System.Net;
@@ -8,7 +9,8 @@ namespace CommonServices
 {
     public static class PlayerWebSvc
     {
-        const string BaseURL = @"http://lb.player-service.example/login/v10/websvc/";
+        // appSettings can point it at another server, as the tests do at their stand-in.
+        static readonly string BaseURL = ConfigurationManager.AppSettings["PlayerWebSvc.BaseURL"] ?? @"https://lb.player-service.example/login/v10/websvc/";
 
         #region PlayerPrograms
         public static Programs GetPlayerPrograms(string user, string password)
@@ -16,7 +18,9 @@ namespace CommonServices
             WebClient wc = new WebClient();
             wc.Credentials = new NetworkCredential(user, password);
             string url = BaseURL + @"userPrograms.php";
-            string response = wc.DownloadString(url);
+            string response;
+            using (wc)
+                response = wc.DownloadString(url);
             Programs pg = new Programs();
 
             if (response.Contains("successful"))
@@ -74,9 +78,11 @@ namespace CommonServices
             WebClient wc = new WebClient();
             wc.Credentials = new NetworkCredential(user, password);
             string url = string.Format(BaseURL + @"createPlaylist.php?prog_id={0}&duration={1}&order_by=ordering_value&order=asc", programID, durationMins);
-            string response = wc.DownloadString(url);
+            string response;
+            using (wc)
+                response = wc.DownloadString(url);
             json = response;
-            if (response.IndexOf("successful") == 0)
+            if (response.Contains("successful"))
             {
                 // removing wrappers and stuff
                 int start = response.IndexOf('(');
@@ -145,8 +151,10 @@ namespace CommonServices
             WebClient wc = new WebClient();
             wc.Credentials = new NetworkCredential(user, password);
             string url = string.Format(BaseURL + @"getTemplate.php?program_id={0}", programID);
-            string response = wc.DownloadString(url);
-            if (response.IndexOf("successful") == 0)
+            string response;
+            using (wc)
+                response = wc.DownloadString(url);
+            if (response.Contains("successful"))
             {
                 // removing wrappers and stuff
                 int start = response.IndexOf('(');
@@ -194,6 +202,9 @@ namespace CommonServices
                 public override string ToString()
                 {
 
+                    // Strings and nullable numbers go through the serializer, which quotes and
+                    // escapes them or writes null.
+                    JavaScriptSerializer js = new JavaScriptSerializer();
                     string json = string.Format("{{ \"id\":{0}," +
                     "\"name\":{1}," +
                     "\"type\":{2}," +
@@ -202,7 +213,7 @@ namespace CommonServices
                     "\"rating_min\":{5}," +
                     "\"rating_max\":{6}," +
                     "\"cat_rpt\":{7}}}",
-                    id, name, type, bpm_min, bpm_max, rating_min, rating_max, cat_rpt);
+                    id, js.Serialize(name), js.Serialize(type), bpm_min, bpm_max, js.Serialize(rating_min), js.Serialize(rating_max), cat_rpt);
                     return json;
                 }
             }

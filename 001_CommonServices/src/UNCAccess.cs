@@ -60,9 +60,9 @@ namespace CommonServices
                TossExceptionWithLastErrorMessage();
            }
                
-           WindowsIdentity impersonatedUserIdentity = new WindowsIdentity(impersonatedUserToken);
-
-           impersonatedUser = impersonatedUserIdentity.Impersonate();
+           // The thread keeps the impersonation after the identity is disposed; Undo ends it.
+           using (WindowsIdentity impersonatedUserIdentity = new WindowsIdentity(impersonatedUserToken))
+               impersonatedUser = impersonatedUserIdentity.Impersonate();
        }
     
        private static void Undo(IntPtr impersonatedUserToken, WindowsImpersonationContext impersonatedUser)
@@ -197,14 +197,15 @@ namespace CommonServices
        
        public static unsafe string GetErrorMessage(int errorCode)
        {
+           int FORMAT_MESSAGE_ALLOCATE_BUFFER = 0x00000100;
            int FORMAT_MESSAGE_FROM_SYSTEM = 0x00001000;
            int FORMAT_MESSAGE_ARGUMENT_ARRAY = 0x00002000;
            int FORMAT_MESSAGE_IGNORE_INSERTS  = 0x00000200;
 
            String msg=""; 
            // IGNORE_INSERTS leaves placeholders such as %1 in the text instead of reading
-           // arguments.
-           int dwFlags = FORMAT_MESSAGE_FROM_SYSTEM | FORMAT_MESSAGE_ARGUMENT_ARRAY | FORMAT_MESSAGE_IGNORE_INSERTS; 
+           // arguments. ALLOCATE_BUFFER has FormatMessage allocate the text, whatever its length.
+           int dwFlags = FORMAT_MESSAGE_ALLOCATE_BUFFER | FORMAT_MESSAGE_FROM_SYSTEM | FORMAT_MESSAGE_ARGUMENT_ARRAY | FORMAT_MESSAGE_IGNORE_INSERTS; 
            IntPtr lpSource = IntPtr.Zero; 
            IntPtr pArgs = IntPtr.Zero; 
            int size = msg.Length + 1;
