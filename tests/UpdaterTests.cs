@@ -66,6 +66,8 @@ namespace Tests
                 Assert.True(condition.IsMet);
                 key.SetValue("NoEntry1", "taken");
                 Assert.False(condition.IsMet);
+                key.SetValue("NoEntry", "Block");
+                Assert.False(new HasINetExceptionsValueCondition { ValuesToSearch = "Entry", RequiredValue = "block" }.IsMet);
             }
         }
 
@@ -80,12 +82,14 @@ namespace Tests
             {
                 entry.SetValue("UpgradeCode", upgradeCode.ToString("B"));
                 entry.SetValue("DisplayVersion", "4.1.0");
-                entry.SetValue("SystemComponent", 1);
                 Assert.False(product.IsMet);
                 Assert.False(new RebootedSinceInstallCondition { ProductVersionGUID = productCode }.IsMet);
 
                 entry.SetValue("InstallDate", "20261201");
                 Assert.True(product.IsMet);
+                // A hidden product counts as missing.
+                entry.SetValue("SystemComponent", 1);
+                Assert.False(product.IsMet);
                 Assert.Equal(new DateTime(2026, 12, 1), UpdaterCore.ReadStateTimestamp(productCode));
             }
         }

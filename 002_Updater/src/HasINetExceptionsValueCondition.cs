@@ -63,12 +63,13 @@ namespace Updater
                                 {
                                     if (!Char.IsDigit(character))
                                     {
-                                        lastIndex = Int32.Parse(valueName.Substring(valueName.LastIndexOf(character) + 1));
+                                        Int32.TryParse(valueName.Substring(valueName.LastIndexOf(character) + 1), out lastIndex);
                                         valuePrefix = valueName.Substring(0, valueName.LastIndexOf(character) + 1);
                                         break;
                                     }
                                 }
-                                // A name made only of digits leaves the index at -1 and fails.
+                                // A name made only of digits leaves the index at -1 and fails; one
+                                // with no trailing digits gives 0, which has no earlier entry.
                                 if (lastIndex > -1)
                                 {
                                     // Walks back by two, keeping the same parity: for index 7 it

@@ -20,6 +20,9 @@ namespace Updater
         [DllImport ("user32.dll", EntryPoint = "OpenInputDesktop", SetLastError = true)]
         static extern IntPtr OpenInputDesktop (uint dwFlags, bool fInherit, uint dwDesiredAccess);
 
+        [DllImport ("user32.dll", SetLastError = true)]
+        static extern bool CloseDesktop (IntPtr hDesktop);
+
         private static MainWindow _mainWindow = null;
         private NotifyIcon _notifyIcon;
         private const UInt32 DESKTOP_READOBJECTS = 0x0001;
@@ -301,7 +304,13 @@ namespace Updater
             get
                 {
                 var currentInputDesktop = OpenInputDesktop (0, false, DESKTOP_READOBJECTS | DESKTOP_CREATEWINDOW | DESKTOP_ENUMERATE | DESKTOP_WRITEOBJECTS | DESKTOP_SWITCHDESKTOP);
-                return OpenInputDesktop (0, false, DESKTOP_SWITCHDESKTOP | GENERIC_WRITE) != currentInputDesktop;
+                var switchableInputDesktop = OpenInputDesktop (0, false, DESKTOP_SWITCHDESKTOP | GENERIC_WRITE);
+                // Both handles name the input desktop, so only whether each open was granted can
+                // differ; the handles themselves always do.
+                bool switched = (switchableInputDesktop == IntPtr.Zero) != (currentInputDesktop == IntPtr.Zero);
+                CloseDesktop (currentInputDesktop);
+                CloseDesktop (switchableInputDesktop);
+                return switched;
                 }
             }
 

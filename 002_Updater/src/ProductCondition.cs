@@ -41,9 +41,9 @@ namespace Updater
                 }
 
                 // Test to see if it is hidden
-                if (!existingProduct.Hidden)
+                if (existingProduct.Hidden)
                 {
-                    // A visible product is treated like a missing one; only a hidden product
+                    // A hidden product is treated like a missing one; only a visible product
                     // reaches the installed check.
                     return TrueIfMissing;
                 }
@@ -62,7 +62,7 @@ namespace Updater
         #region TrueIfMissing
 
         /// <summary>
-        /// Result when the product is absent, has no installed version, or is not hidden.
+        /// Result when the product is absent, has no installed version, or is hidden.
         /// </summary>
         public bool TrueIfMissing { get; set; }
         #endregion

@@ -65,11 +65,15 @@ namespace Updater
         {
             // The first Win32_OperatingSystem instance with a non-null LastBootUpTime wins; its
             // DMTF string is converted to a local DateTime.
-            using (var systemInfos = (new ManagementObjectSearcher("SELECT * FROM Win32_OperatingSystem")).Get().GetEnumerator())
+            using (var searcher = new ManagementObjectSearcher("SELECT * FROM Win32_OperatingSystem"))
+            using (var results = searcher.Get())
+            using (var systemInfos = results.GetEnumerator())
             {
                 while (systemInfos.MoveNext())
                 {
-                    var bootTime = ((ManagementObject)systemInfos.Current)["LastBootUpTime"];
+                    object bootTime;
+                    using (var systemInfo = (ManagementObject)systemInfos.Current)
+                        bootTime = systemInfo["LastBootUpTime"];
                     if (bootTime != null)
                     {
                         return ManagementDateTimeConverter.ToDateTime(bootTime.ToString());
