@@ -74,10 +74,10 @@ namespace CommonServices
 					double total = 0;
                     long   minTime = DateTime.MaxValue.Ticks;
                     lock (xfers) {
-                        foreach (TransferRecord nxs in xfers) {
-						    total += nxs.Kilobytes;
-						    if (nxs.Ticks < minTime) {
-							    minTime = nxs.Ticks;
+                        foreach (TransferRecord xfer in xfers) {
+						    total += xfer.Kilobytes;
+						    if (xfer.Ticks < minTime) {
+							    minTime = xfer.Ticks;
 						    }
 					    }
                     }
@@ -100,8 +100,8 @@ namespace CommonServices
 			double bwPerConn = availableBW/Settings.MaxHTTPClientConnections;
 			// For example, 600 KBps over 4 connections is 150 KBps each, and 150 / 30 gives 5 KB
 			// (5120 bytes), capped at MaxNetworkTransactionSizeInKB.
-			int chunkSizeSusgestion = (int)Math.Min(Settings.MaxNetworkTransactionSizeInKB, (bwPerConn/cSlidingWindowSizeSec));
-			int chunkSizeBytes = chunkSizeSusgestion * 1024;
+			int chunkSizeSuggestion = (int)Math.Min(Settings.MaxNetworkTransactionSizeInKB, (bwPerConn/cSlidingWindowSizeSec));
+			int chunkSizeBytes = chunkSizeSuggestion * 1024;
 
 			if (BandwidthLimit_KBps == 99999999.0) { // "No limit", as the constructor and setter store it.
 				return Math.Min (Settings.MaxChunkSize, chunkSizeBytes);
@@ -124,10 +124,10 @@ namespace CommonServices
 		public void NotifyBandwidthUsed (double kBTransferred)
 		{
             lock(xfers) {
-			    TransferRecord nxs = new TransferRecord();
-			    nxs.Ticks = DateTime.Now.Ticks;
-                nxs.Kilobytes = kBTransferred;
-                xfers.Add(nxs);
+			    TransferRecord xfer = new TransferRecord();
+			    xfer.Ticks = DateTime.Now.Ticks;
+                xfer.Kilobytes = kBTransferred;
+                xfers.Add(xfer);
             }
 		}
 
@@ -139,15 +139,15 @@ namespace CommonServices
 			int removedCount = 0;
 			List<TransferRecord> newXferList = new List<TransferRecord>();
             lock (xfers) {
-			    foreach (TransferRecord nxs in xfers) {
+			    foreach (TransferRecord xfer in xfers) {
 				    // Records at or before staleTime are collected for removal.
-				    if (staleTime < nxs.Ticks)
+				    if (staleTime < xfer.Ticks)
 					    continue;
-				    newXferList.Add (nxs);
+				    newXferList.Add (xfer);
 			    }
 			    // remove in two steps because .net List guards against issues from iterator behavior
-			    foreach (TransferRecord nxs in newXferList) {
-				    bool result = xfers.Remove (nxs);
+			    foreach (TransferRecord xfer in newXferList) {
+				    xfers.Remove (xfer);
 				    removedCount++;
 			    }
             }

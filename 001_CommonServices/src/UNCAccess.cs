@@ -52,10 +52,9 @@ namespace CommonServices
        {
            impersonatedUserToken = IntPtr.Zero;
 
-           // 9 and 3 are the LOGON32_LOGON_NEW_CREDENTIALS and LOGON32_PROVIDER_WINNT50 values
-           // declared above. The local identity is unchanged, and the supplied credentials are
-           // used only for outbound network access, such as UNC shares.
-           if (!LogonUser(Username, domain, Password, 9, 3, ref impersonatedUserToken))
+           // The local identity is unchanged, and the supplied credentials are used only for
+           // outbound network access, such as UNC shares.
+           if (!LogonUser(Username, domain, Password, LOGON32_LOGON_NEW_CREDENTIALS, LOGON32_PROVIDER_WINNT50, ref impersonatedUserToken))
            {
                TossExceptionWithLastErrorMessage();
            }
@@ -150,7 +149,7 @@ namespace CommonServices
             LoggedIn = 1
        }
 
-       private UNCAccess.LoginState status = UNCAccess.LoginState.LoggedOut;
+       private LoginState status = LoginState.LoggedOut;
        IntPtr impersonatedUserToken;
        WindowsImpersonationContext impersonatedUser;
 
@@ -158,7 +157,7 @@ namespace CommonServices
 
        public void Login(string Username, string Password, string domain)
        {
-          if (status == UNCAccess.LoginState.LoggedIn)
+          if (status == LoginState.LoggedIn)
           {
               throw new UNCAccessException("You are already logged in!"); 
           }
@@ -186,7 +185,7 @@ namespace CommonServices
        public void Logout()
        {   
           // Logging out when not logged in does nothing.
-          if(status == UNCAccess.LoginState.LoggedIn)
+          if(status == LoginState.LoggedIn)
           {
               Undo(impersonatedUserToken, impersonatedUser);
               status = LoginState.LoggedOut;
