@@ -75,9 +75,9 @@ namespace Updater
                                     // Walks back by two, keeping the same parity: for index 7 it
                                     // checks Entry5, Entry3 and Entry1. A missing, empty or
                                     // non-string value there satisfies the condition.
-                                    for (int i2 = lastIndex - 2; i2 >= 0; i2 -= 2)
+                                    for (int earlierIndex = lastIndex - 2; earlierIndex >= 0; earlierIndex -= 2)
                                     {
-                                        if (String.IsNullOrEmpty(restrictionsKey.GetValue(valuePrefix + i2) as string))
+                                        if (String.IsNullOrEmpty(restrictionsKey.GetValue(valuePrefix + earlierIndex) as string))
                                         {
                                             return true;
                                         }

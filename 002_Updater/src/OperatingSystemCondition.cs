@@ -61,12 +61,11 @@ namespace Updater
 
         public static string GetServicePack()
         {
-            OSVERSIONINFO osvi;
-            osvi        = new OSVERSIONINFO();
+            OSVERSIONINFO osvi = new OSVERSIONINFO();
             // Must be set before the call; GetVersionEx uses this size to tell which structure it
             // was given.
             osvi.dwOSVersionInfoSize    = Marshal.SizeOf(typeof(OSVERSIONINFO)); 
-            short r = GetVersionEx(ref osvi);
+            GetVersionEx(ref osvi);
             // No service pack installed yields an empty string, reported as "None".
             if (osvi.szCSDVersion == "")
                 return "None";

@@ -51,22 +51,21 @@ namespace Updater
                     return EmbeddedDataReader.ReadInt32(104) != 0;
                 }
 
-                // These are value names, not subkey names.
-                string[] subKeyNames = key.GetValueNames();
+                string[] valueNames = key.GetValueNames();
                 
-                for (int i = 0; i < subKeyNames.Length; i++)
+                for (int i = 0; i < valueNames.Length; i++)
                 {
-                    string str = subKeyNames[i];
+                    string valueName = valueNames[i];
                     
-                    if (Product.IsSame(str, this.ValuesToSearch))
+                    if (Product.IsSame(valueName, this.ValuesToSearch))
                     {
                         // Only RegistryValueKind.String data is compared. ExpandString,
                         // MultiString and other kinds are skipped even when the name matches.
-                        if (key.GetValueKind(str) == RegistryValueKind.String)
+                        if (key.GetValueKind(valueName) == RegistryValueKind.String)
                         {
                             // RequiredValue passes through Product.Rebrand before the comparison,
                             // and the stored text is not.
-                            if (Product.IsSame((key.GetValue(str) as string), Product.Rebrand(this.RequiredValue)))
+                            if (Product.IsSame((key.GetValue(valueName) as string), Product.Rebrand(this.RequiredValue)))
                             {
                                 // The first matching value ends the scan.
                                 return EmbeddedDataReader.ReadInt32(116) != 0;

@@ -41,20 +41,17 @@ namespace Updater
             get
             {
                 // Unlike the other registry conditions, null is passed as the third argument.
-                object obj2 = Scripting.GetRegLocalMachineValue(this.KeyName, this.ValueName, null);
-                string fullName = null;
-                Version version2 = null;
+                object value = Scripting.GetRegLocalMachineValue(this.KeyName, this.ValueName, null);
 
-                if (obj2 == null)
+                if (value == null)
                 {
                     // A missing value returns the embedded flag at offset 128.
                     return EmbeddedDataReader.ReadInt32(128) != 0;
                 }
                 // Non-string data gives null here, and new Version then throws. A malformed string
                 // also throws.
-                fullName = obj2 as string;
-                version2 = new Version(fullName);
-                bool belowMinimum = Product.CompareVersions(new Product.VersionNumber(version2.Major, version2.Minor, version2.Build), this.MinimumRequiredVersion) < EmbeddedDataReader.ReadInt32(132);
+                Version version = new Version(value as string);
+                bool belowMinimum = Product.CompareVersions(new Product.VersionNumber(version.Major, version.Minor, version.Build), this.MinimumRequiredVersion) < EmbeddedDataReader.ReadInt32(132);
                 // Passes when the below-minimum outcome, as 0 or 1, equals the embedded value at
                 // offset 136.
                 return (belowMinimum ? 1 : 0) == EmbeddedDataReader.ReadInt32(136);

@@ -41,9 +41,9 @@ namespace Updater
             {
                 // The third argument is the same embedded string, at offset 219, that
                 // RegistryRequiredKeyCondition passes.
-                object obj2 = Scripting.GetRegLocalMachineValue(this.KeyName, this.ValueName, EmbeddedStringReader.ReadString(219));
+                object value = Scripting.GetRegLocalMachineValue(this.KeyName, this.ValueName, EmbeddedStringReader.ReadString(219));
                 
-                if (obj2 == null)
+                if (value == null)
                 {
                     // A missing key or value does not simply fail. The embedded flag at offset 96
                     // decides, and non-zero passes.
@@ -51,7 +51,7 @@ namespace Updater
                 }
                 // The value is compared through ToString, so non-string registry data is compared
                 // by its text form.
-                return Product.IsSame(obj2.ToString(), this.RequiredValue);
+                return Product.IsSame(value.ToString(), this.RequiredValue);
             }
         }
 
