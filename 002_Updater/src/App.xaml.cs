@@ -55,7 +55,7 @@ namespace Updater
 
                 UpdaterCore.Instance.LogDebug("Restarting Application...");
 
-                var proc = Process.Start(Assembly.GetExecutingAssembly().Location, String.Join(" ", args));
+                Process.Start(Assembly.GetExecutingAssembly().Location, String.Join(" ", args));
 
                 // Environment.Exit does not raise Application.Exit, so OnExit never runs here.
                 // That is why cleanup happens above.
@@ -79,7 +79,7 @@ namespace Updater
         }
 
         /// <summary>
-        ///   Shutdwon the Application
+        ///   Shutdown the Application
         /// </summary>
         public static void ShutdownApplication(int exitCode = 0)
         {
@@ -225,7 +225,7 @@ namespace Updater
                 // waiting. All errors are swallowed.
                 if (!Application.Current.Dispatcher.CheckAccess())
                 {
-                    DispatcherOperation operation = Application.Current.Dispatcher.BeginInvoke(new Action(() => ShowMainWindow()), new object[0]);
+                    Application.Current.Dispatcher.BeginInvoke(new Action(() => ShowMainWindow()), new object[0]);
                 }
                 else if (Application.Current.MainWindow != null)
                 {

@@ -215,8 +215,6 @@ namespace Updater
                 this.ShowInTaskbar = true;
                 this.Show (); // WPF [NotifyIcon] Won't work if WPF [Window].ShowInTaskbar is set to false (Including the XAML)!
                 this.Activate ();
-                bool isActived = this.IsActive;
-                bool isVisable = this.IsVisible;
                 // Normal is set last, after Show and Activate. OnStateChanged hides the window
                 // only on Minimized, so this restore does not send it back to the tray.
                 this.WindowState = WindowState.Normal;
@@ -225,8 +223,7 @@ namespace Updater
 
             // Runs ShowWindow again on the UI thread. There CheckAccess passes, so the call does
             // not repost itself.
-            DispatcherOperation operation =
-                this.Dispatcher.BeginInvoke (DispatcherPriority.Normal, // Send to Application Queue for UI Thread.
+            this.Dispatcher.BeginInvoke (DispatcherPriority.Normal, // Send to Application Queue for UI Thread.
                 new ShowWindowCallback (ShowWindow));
             }
 
@@ -289,7 +286,6 @@ namespace Updater
             // With both divisors at 2, a 1040-high area and a 400-high window give Top 320.
             position.Y = (desktop.Height / Metadata.Window.Updater.VERTICALLY_CENTER) - (this.Height / Metadata.Window.Updater.VERTICALLY_CENTER_DIVIDER);
 
-            desktop = System.Windows.Forms.Screen.PrimaryScreen.WorkingArea;
             position.X = (desktop.Width / Metadata.Window.Updater.HORIZONTALLY_CENTER) - (this.Width / Metadata.Window.Updater.HORIZONTALLY_CENTER_DIVIDER);
 
             this.Left = position.X;

@@ -1,5 +1,3 @@
-using Updater;
-
 using System;
 using System.Linq;
 using System.Reflection;
@@ -138,7 +136,7 @@ namespace Updater
             #region Done
 
             app.InitializeComponent();
-            int initCode = app.Run();
+            app.Run();
 
             #endregion
         }
