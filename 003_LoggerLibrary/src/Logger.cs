@@ -52,7 +52,7 @@ namespace LoggerLibrary
             if (allowUpload.HasValue)
                 AllowUpload = (bool)allowUpload;
 
-            crateLog();
+            createLog();
 
             // Held in a field so the timer stays alive as long as the logger. The first run comes
             // after 60 seconds and then every 60 seconds.
@@ -271,7 +271,7 @@ namespace LoggerLibrary
         /// <summary>
         /// Creates the log for local use.
         /// </summary>
-        private void crateLog()
+        private void createLog()
         {
             lock (this)
             {
@@ -318,15 +318,15 @@ namespace LoggerLibrary
                     {
                         // Compares the file size with LogSizeKB_Max. A ratio of 1.0 or more
                         // triggers a trim of the oldest entries, which sit at the front.
-                        double logFileAverageEntry = (double)logFI.Length / (LogSizeKB_Max * 1024.0);
-                        if (logFileAverageEntry >= 1.0)
+                        double logSizeRatio = logFI.Length / (LogSizeKB_Max * 1024.0);
+                        if (logSizeRatio >= 1.0)
                         {
                             // Removing this many and then half of the remainder leaves about N *
                             // 0.25 / ratio of N entries. Example: a 204,800-byte file, twice the
                             // 100 KB default, with 1000 entries gives ratio 2.0, currentMax 750 and
                             // trimDiff 250, so the 875 oldest entries go and 125 stay. Even at
                             // ratio 1.0, three quarters are dropped.
-                            int currentMax = (int)((1.0 - 0.5 / logFileAverageEntry) * _logList.Count);
+                            int currentMax = (int)((1.0 - 0.5 / logSizeRatio) * _logList.Count);
                             int trimDiff = (_logList.Count - currentMax);
                             currentMax += trimDiff / 2;
                             _logList.RemoveRange(0, currentMax);
@@ -340,15 +340,15 @@ namespace LoggerLibrary
                     }
                 }
                 catch { }
-                int x = 0;
+                int attempts = 0;
                 // Runs at least once. A numRetries of 0 or 1 both mean a single attempt, and
                 // further attempts wait 250 ms each.
                 do
                 {
                     try
                     {
-                        if (x > 0)
-                            System.Threading.Thread.Sleep(250);
+                        if (attempts > 0)
+                            Thread.Sleep(250);
 
                         Directory.CreateDirectory(_appDir);
                         using (TextWriter sw = new StreamWriter(System.IO.Path.Combine(_appDir, AppPath)))
@@ -358,9 +358,9 @@ namespace LoggerLibrary
                     catch (Exception e)
                     {
                         LogDebug("Exception while saving log to disk: " + e.ToString());
-                        x++;
+                        attempts++;
                     }
-                } while (x < numRetries);
+                } while (attempts < numRetries);
                 LogDebug("Exception while saving log to disk.");
             }
         }
@@ -393,17 +393,17 @@ namespace LoggerLibrary
                 string logHash = e.ToString(true);
                 if (_Compress_N_Duplicates.ContainsKey(logHash))
                 {
-                    OccurrenceTimes cc = _Compress_N_Duplicates[logHash];
+                    OccurrenceTimes occurrences = _Compress_N_Duplicates[logHash];
                     // OccurrenceTimes is a struct, but the copy holds the same List, so this Add
                     // reaches the stored value.
-                    cc.Timestamps.Add(DateTime.Now);
+                    occurrences.Timestamps.Add(DateTime.Now);
                 }
                 else
                 {
-                    OccurrenceTimes cc = new OccurrenceTimes();
-                    cc.Timestamps = new List<DateTime>();
-                    cc.Timestamps.Add(DateTime.Now);
-                    _Compress_N_Duplicates.Add(logHash, cc);
+                    OccurrenceTimes occurrences = new OccurrenceTimes();
+                    occurrences.Timestamps = new List<DateTime>();
+                    occurrences.Timestamps.Add(DateTime.Now);
+                    _Compress_N_Duplicates.Add(logHash, occurrences);
                 }
 
                 bool addToLog = true;
@@ -411,22 +411,21 @@ namespace LoggerLibrary
                 {
                     TimestampFilter filter = new TimestampFilter();
                     filter.Timestamp = DateTime.Now;
-                    OccurrenceTimes cc_log = _Compress_N_Duplicates[logHash];
+                    OccurrenceTimes occurrences = _Compress_N_Duplicates[logHash];
                     // The first 5 occurrences within 60 seconds are always logged; suppression
                     // starts at the sixth.
-                    if (cc_log.Timestamps.FindAll(filter.IsWithinWindow).Count > 5)
+                    if (occurrences.Timestamps.FindAll(filter.IsWithinWindow).Count > 5)
                     {
-                        OccurrenceTimes cc_log2 = _Compress_N_Duplicates[logHash];
                         // Uses the lifetime count, not the count inside the window. Once a burst
                         // passes 5 in 60 seconds, only the 15th, 25th, 35th... occurrences are
                         // kept. Each is marked with the count minus 5, so the 15th reads
                         // "Compressed 10 duplicate entries".
-                        if ((cc_log2.Timestamps.Count - 5) % 10 == 0)
+                        if ((occurrences.Timestamps.Count - 5) % 10 == 0)
                         {
                             if (e.details == null)
-                                e.details = string.Format("Compressed {0} duplicate entries", (_Compress_N_Duplicates[logHash].Timestamps.Count - 5));
+                                e.details = string.Format("Compressed {0} duplicate entries", (occurrences.Timestamps.Count - 5));
                             else
-                                e.details = string.Format("Compressed {0} duplicate entries: {1}", (_Compress_N_Duplicates[logHash].Timestamps.Count - 5), e.details);
+                                e.details = string.Format("Compressed {0} duplicate entries: {1}", (occurrences.Timestamps.Count - 5), e.details);
                         }
                         else
                         {
@@ -468,7 +467,7 @@ namespace LoggerLibrary
         /// Log a debug message to the trace output when ShowTraceOutput is set.
         /// </summary>
         /// <param name="entry"></param>
-        public void LogDebug(string entry) { if (ShowTraceOutput) { try { System.Diagnostics.Trace.WriteLine(string.Concat(new string[] { "Logger", DateTime.Now.ToString(), ": [", AppName, "] ", entry })); } catch { } } }
+        public void LogDebug(string entry) { if (ShowTraceOutput) { try { System.Diagnostics.Trace.WriteLine(string.Concat("Logger", DateTime.Now.ToString(), ": [", AppName, "] ", entry)); } catch { } } }
         public void LogError(string entry, string details) { AddEntryToLog(LogType.Error, entry, details, DateTime.Now); }
         public void LogWarning(string entry, string details) { AddEntryToLog(LogType.Warning, entry, details, DateTime.Now); }
         public void LogInformation(string entry, string details) { AddEntryToLog(LogType.Information, entry, details, DateTime.Now); }
