@@ -122,8 +122,8 @@ namespace UpdaterLibrary
                             if (candidate.MainWindowHandle != IntPtr.Zero)
                             {
                                 _logger.LogInformation($"Debug/process window found, PID: {candidate.Id}, trying to make it visible");
-                                bool bool1 = ShowWindowAsync(candidate.MainWindowHandle, 1);
-                                bool bool2 = ShowWindowAsync(candidate.MainWindowHandle, 2);
+                                ShowWindowAsync(candidate.MainWindowHandle, SW_SHOWNORMAL);
+                                ShowWindowAsync(candidate.MainWindowHandle, SW_SHOWMINIMIZED);
                             }
                         }
                     }
@@ -179,11 +179,6 @@ namespace UpdaterLibrary
                 error = error + processOutputs[process].ErrorText;
                 processOutputs.Remove(process);
             }
-            else
-            {
-                output = output + string.Empty;
-                error = error + string.Empty;
-            }
 
             if (process.HasExited)
             {
@@ -203,8 +198,8 @@ namespace UpdaterLibrary
             {
                 if (!String.IsNullOrEmpty(e.Data))
                 {
-                    OutputBuffer proc = processOutputs[sender as Process];
-                    proc.OutputText += e.Data + Environment.NewLine;
+                    OutputBuffer buffer = processOutputs[sender as Process];
+                    buffer.OutputText += e.Data + Environment.NewLine;
                 }
             }
             catch (Exception ex)
@@ -219,8 +214,8 @@ namespace UpdaterLibrary
             {
                 if (!String.IsNullOrEmpty(e.Data))
                 {
-                    OutputBuffer proc = processOutputs[sender as Process];
-                    proc.ErrorText += e.Data + Environment.NewLine;
+                    OutputBuffer buffer = processOutputs[sender as Process];
+                    buffer.ErrorText += e.Data + Environment.NewLine;
                 }
             }
             catch (Exception ex)
